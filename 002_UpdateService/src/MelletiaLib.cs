@@ -1,0 +1,7 @@
+namespace UpdateService
+{
+    class MelletiaLib
+    {
+         
+    }
+}

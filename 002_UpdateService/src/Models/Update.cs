@@ -1,0 +1,6 @@
+namespace UpdateService.Models
+{
+  class Update
+  {
+  }
+}
