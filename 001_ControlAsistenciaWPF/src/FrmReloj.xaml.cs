@@ -1,4 +1,3 @@
-using Emgu.CV.Structure;
 using Emgu.CV;
 using System;
 using System.Collections.Generic;

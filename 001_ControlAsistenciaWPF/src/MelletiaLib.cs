@@ -1,5 +1,4 @@
 using Emgu.CV;
-using Emgu.CV.CvEnum;
 using System;
 using System.Collections.Generic;
 using System.IO;
