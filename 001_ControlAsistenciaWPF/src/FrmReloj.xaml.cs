@@ -319,10 +319,9 @@ namespace ControlAsistenciaWPF
                     return;
                 }
 
-                // This default applies when there is no earlier punch today. A first punch then
-                // passes only while the configured gap is below 16 minutes, for example with a gap
-                // of 15, 16 > 15 lets it through.
-                double MinutosDesdeUltimaMarcaMenor = 16;
+                // This default applies when there is no earlier punch today, so a first punch
+                // passes whatever gap is configured.
+                double MinutosDesdeUltimaMarcaMenor = double.MaxValue;
                 // The literal ':' separators keep the format culture-independent. The first 10
                 // characters are the yyyy-MM-dd date part, so only today's punches count toward
                 // the gap.

@@ -15,6 +15,7 @@ using System.Configuration;
 using System.Windows.Interop;
 using System.Windows;
 using System.Data;
+using System.Management;
 
 namespace ControlAsistenciaWPF
 {
@@ -1586,8 +1587,15 @@ namespace ControlAsistenciaWPF
         {
             return await Task.Run(() =>
             {
-                // Always returns this fixed text; no device is queried.
-                return "integrated camera";
+                // The first video input device that Windows lists, or "" when there is none.
+                using (var searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_PnPEntity WHERE PNPClass = 'Camera' OR PNPClass = 'Image'"))
+                {
+                    foreach (ManagementBaseObject device in searcher.Get())
+                    {
+                        return device["Caption"]?.ToString() ?? "";
+                    }
+                }
+                return "";
             });
         }
 
