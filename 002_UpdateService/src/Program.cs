@@ -29,8 +29,8 @@ namespace UpdateService
     private static int pOption = 0;
     private static int progreso = 0;
     private static int TotalFilesToUpdate = 0;
-    private static string TemFiles = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\TempFiles\";
-    private static string LocalPathFiles = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\";
+    private static string TemFiles = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "TempFiles") + Path.DirectorySeparatorChar;
+    private static string LocalPathFiles = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + Path.DirectorySeparatorChar;
     private static string dbPath = "DBControl.db3";
     private static string CompletedMessageOrError = "";
     static async Task Main(string[] args)
@@ -101,7 +101,7 @@ namespace UpdateService
                   CompletedMessageOrError = LocalFiles[0].Message;
                   var NombreMetodo = await MetodoActual();
                   await GuardarLog("", NombreMetodo, LocalFiles[0].Message.Trim());
-                  Mensaje = item.Message.Trim();
+                  Mensaje = LocalFiles[0].Message.Trim();
                   break;
                 }
 
@@ -156,9 +156,10 @@ namespace UpdateService
                     throw new Exception(string.Format("The request returned with HTTP status code {0}", response.StatusCode));
                   }
                 }
+                Clients_DownloadFileCompletedAsync(null, new AsyncCompletedEventArgs(null, false, null));
               }
             }
-            else
+            else if (Mensaje.Length == 0)
             {
               CompletedMessageOrError = "Las aplicaciones no requieren actualizaciones.";
               Mensaje = "Las aplicaciones no requieren actualizaciones.";

@@ -14,9 +14,7 @@ namespace Melletia.Tests
     {
         public static string NuevaBD()
         {
-            string carpeta = Path.Combine(Path.GetTempPath(), "melletia-" + Path.GetRandomFileName());
-            Directory.CreateDirectory(carpeta);
-            MelletiaLib.dbPath = Path.Combine(carpeta, "DBControl.db3");
+            MelletiaLib.dbPath = Path.Combine(Apoyo.CarpetaTemporal(), "DBControl.db3");
             return MelletiaLib.dbPath;
         }
 
