@@ -46,5 +46,49 @@ namespace Melletia.Tests
             Assert.Equal(new[] { "0" }, Consultar("select Updates from TabUpdate"));
             Assert.Equal(new[] { "antes" }, Consultar("select Mensaje from TabLog"));
         }
+
+        [Fact]
+        public async Task CheckColumna_AddColumnaBool_AgreganUsarWebCamAUnaBDAntigua()
+        {
+            NuevaBD();
+            using (var conn = new SQLiteConnection("Data Source=" + MelletiaLib.dbPath))
+            {
+                conn.Open();
+                new SQLiteCommand("CREATE TABLE TabEmpleados (CodEmpleado varchar, NombreEmpleado varchar)", conn).ExecuteNonQuery();
+            }
+
+            Assert.False(Assert.Single(await MelletiaLib.CheckColumna("TabEmpleados", "UsarWebCam")).Valor);
+            Assert.Equal("", await MelletiaLib.AddColumnaBool("TabEmpleados", "UsarWebCam"));
+            var despues = Assert.Single(await MelletiaLib.CheckColumna("TabEmpleados", "UsarWebCam"));
+            Assert.Equal(("", true), (despues.Mensaje, despues.Valor));
+        }
+
+        [Fact]
+        public async Task ClLogListar_DelMasNuevoAlMasAntiguo_OVacio()
+        {
+            NuevaBD();
+            await MelletiaLib.CrearBD();
+            Assert.Empty(await MelletiaLib.ClLogListar());
+
+            await MelletiaLib.GuardarLog("", "Primero", "uno");
+            await MelletiaLib.GuardarLog("", "Segundo", "dos");
+            var log = Assert.Single(await MelletiaLib.ClLogListar());
+            Assert.Equal("", log.Mensaje);
+            Assert.Equal(new[] { "Segundo dos", "Primero uno" }, log.LogDatos.ConvertAll(d => d.Modulo + " " + d.Mensaje));
+        }
+
+        [Fact]
+        public async Task GetCheckUpdates2_LeeLaMarca_YSinBDNoCreaNada()
+        {
+            NuevaBD();
+            await MelletiaLib.CrearBD();
+            Assert.Equal("", await MelletiaLib.ActualizaEstadoUpdates(1));
+            var marca = Assert.Single(MelletiaLib.GetCheckUpdates2());
+            Assert.Equal(("", 1), (marca.Mensaje, marca.Updates));
+
+            string sinBD = NuevaBD();
+            Assert.Empty(MelletiaLib.GetCheckUpdates2());
+            Assert.False(File.Exists(sinBD));
+        }
     }
 }

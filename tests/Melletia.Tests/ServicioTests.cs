@@ -13,7 +13,7 @@ namespace Melletia.Tests
     /// ServiceMelletia run as the clock starts it: the built program in a folder of its own, with
     /// "0" or "1", in the clock's folder that holds DBControl.db3.
     /// </summary>
-    public class ServicioTests
+    public class ServicioTests : IDisposable
     {
         static readonly DateTime Anteayer = DateTime.Now.AddDays(-2), Ayer = DateTime.Now.AddDays(-1);
         readonly string programa = Apoyo.CarpetaTemporal();
@@ -21,9 +21,7 @@ namespace Melletia.Tests
 
         public ServicioTests()
         {
-            // The configuration that built these tests (bin/Debug/net10.0-windows) built the program too.
-            string configuracion = Path.GetFileName(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)));
-            string compilado = Path.Combine(Apoyo.Raiz, "002_UpdateService", "src", "bin", configuracion, "net10.0");
+            string compilado = Apoyo.Compilado("002_UpdateService/src", "net10.0");
             foreach (string archivo in Directory.GetFiles(compilado, "*", SearchOption.AllDirectories))
             {
                 string destino = Path.Combine(programa, Path.GetRelativePath(compilado, archivo));
@@ -33,6 +31,8 @@ namespace Melletia.Tests
             reloj = Path.GetDirectoryName(RelojInicioTests.NuevaBD());
             Assert.Equal("", MelletiaLib.CrearBD().Result);
         }
+
+        public void Dispose() => Directory.Delete(programa, true);
 
         void ApuntarA(string url)
         {

@@ -23,12 +23,7 @@ namespace Melletia.Tests
             definiciones = new[] { "-f", Path.Combine(Apoyo.Raiz, "update-server", "httpd.conf"),
                 "-C", "Define UpdateDir " + Carpeta, "-C", "Define UpdatePort " + puerto, "-C", "Define UpdateRun " + Apoyo.CarpetaTemporal() };
             Apache("start");
-            for (int i = 0; i < 100; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", puerto)) return; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
-            throw new InvalidOperationException("Apache no respondió en " + Url);
+            Apoyo.EsperarPuerto(puerto);
         }
 
         public void Archivo(string nombre, string contenido, DateTime modificado)
@@ -53,6 +48,36 @@ namespace Melletia.Tests
         public void Dispose() => Apache("stop");
     }
 
+    /// <summary>
+    /// The REST server's stand-in (stubs/ServidorRest) on a free loopback port, with MelletiaLib
+    /// pointed at it.
+    /// </summary>
+    public sealed class ServidorRest : IDisposable
+    {
+        readonly Process proceso;
+
+        public ServidorRest()
+        {
+            int puerto = Apoyo.PuertoLibre();
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            psi.ArgumentList.Add(Path.Combine(Apoyo.Compilado("stubs/ServidorRest", "net10.0"), "ServidorRest.dll"));
+            psi.ArgumentList.Add("--urls");
+            psi.ArgumentList.Add("http://127.0.0.1:" + puerto);
+            proceso = Process.Start(psi);
+            proceso.OutputDataReceived += (s, e) => { };
+            proceso.BeginOutputReadLine();
+            Apoyo.EsperarPuerto(puerto);
+            ControlAsistenciaWPF.MelletiaLib.URLNetCoreAPI = "http://127.0.0.1:" + puerto;
+        }
+
+        public void Dispose()
+        {
+            proceso.Kill();
+            proceso.WaitForExit();
+            proceso.Dispose();
+        }
+    }
+
     public static class Apoyo
     {
         /// <summary>The repository's root, the folder that holds Melletia.slnx.</summary>
@@ -63,6 +88,23 @@ namespace Melletia.Tests
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Melletia.slnx"))) dir = dir.Parent;
             return dir.FullName;
+        }
+
+        /// <summary>A project's build output, from the configuration that built these tests.</summary>
+        public static string Compilado(string proyecto, string tfm)
+        {
+            string configuracion = Path.GetFileName(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)));
+            return Path.Combine(Raiz, proyecto, "bin", configuracion, tfm);
+        }
+
+        public static void EsperarPuerto(int puerto)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", puerto)) return; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            throw new InvalidOperationException("Nada respondió en el puerto " + puerto);
         }
 
         public static string CarpetaTemporal()
