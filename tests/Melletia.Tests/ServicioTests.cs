@@ -100,33 +100,23 @@ namespace Melletia.Tests
             Assert.Equal(0, Updates());
         }
 
-        [Fact]
-        public async Task Opcion1_CopiaTempFilesAlProgramaYBajaLaMarca()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task Opcion1_CopiaTempFilesAlPrograma_SalvoSuPropioEjecutable(bool conSuEjecutable)
         {
             await MelletiaLib.ActualizaEstadoUpdates(1);
             Directory.CreateDirectory(Path.Combine(programa, "TempFiles"));
             File.WriteAllText(Path.Combine(programa, "TempFiles", "Nuevo.dll"), "nuevo");
+            if (conSuEjecutable)
+                File.WriteAllText(Path.Combine(programa, "TempFiles", "ServiceMelletia.exe"), "nuevo");
 
             Assert.Equal("El proceso consluyó correctamente!", Ejecutar("1"));
 
             Assert.Equal("nuevo", File.ReadAllText(Path.Combine(programa, "Nuevo.dll")));
-            Assert.Empty(Directory.GetFiles(Path.Combine(programa, "TempFiles")));
-            Assert.Equal(0, Updates());
-        }
-
-        [Fact]
-        public async Task Opcion1_DejaSuPropioEjecutableYLaMarca()
-        {
-            await MelletiaLib.ActualizaEstadoUpdates(1);
-            Directory.CreateDirectory(Path.Combine(programa, "TempFiles"));
-            File.WriteAllText(Path.Combine(programa, "TempFiles", "ServiceMelletia.exe"), "nuevo");
-            File.WriteAllText(Path.Combine(programa, "TempFiles", "Nuevo.dll"), "nuevo");
-
-            Assert.Equal("El proceso consluyó correctamente!", Ejecutar("1"));
-
-            Assert.Equal(new[] { "ServiceMelletia.exe" }, Array.ConvertAll(Directory.GetFiles(Path.Combine(programa, "TempFiles")), Path.GetFileName));
-            Assert.Equal("nuevo", File.ReadAllText(Path.Combine(programa, "Nuevo.dll")));
-            Assert.Equal(1, Updates());
+            // Its own executable can't be overwritten while it runs: it stays, and so does the mark.
+            Assert.Equal(conSuEjecutable ? new[] { "ServiceMelletia.exe" } : new string[0], Array.ConvertAll(Directory.GetFiles(Path.Combine(programa, "TempFiles")), Path.GetFileName));
+            Assert.Equal(conSuEjecutable ? 1 : 0, Updates());
         }
     }
 }
