@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -143,8 +144,8 @@ namespace UpdateService
                 }
 
                 Uri ur = new Uri(url + item.NameFile);
-                var client = new HttpClient();
-                HttpResponseMessage response = await client.GetAsync(ur);
+                using var client = new HttpClient();
+                using HttpResponseMessage response = await client.GetAsync(ur);
                 response.EnsureSuccessStatusCode();
 
                 using (var fileStream = new FileStream(DestinoArchivo, FileMode.Create, FileAccess.Write, FileShare.None))
@@ -156,7 +157,7 @@ namespace UpdateService
                     throw new Exception(string.Format("The request returned with HTTP status code {0}", response.StatusCode));
                   }
                 }
-                Clients_DownloadFileCompletedAsync(null, new AsyncCompletedEventArgs(null, false, null));
+                await Clients_DownloadFileCompletedAsync(null, new AsyncCompletedEventArgs(null, false, null));
               }
             }
             else if (Mensaje.Length == 0)
@@ -200,9 +201,9 @@ namespace UpdateService
             IntPtr hWnd = FindWindow(null, "Melletia Perú Control de Asistencia");
             if (hWnd == IntPtr.Zero)
             {
-              if (File.Exists("RelojMelletia.exe"))
+              if (File.Exists(LocalPathFiles + "RelojMelletia.exe"))
               {
-                Process.Start("RelojMelletia.exe");
+                Process.Start(LocalPathFiles + "RelojMelletia.exe");
               }
               else
               {
@@ -220,8 +221,6 @@ namespace UpdateService
               //Me posiciono al frente de la aplicación
               SetForegroundWindow(hWnd);
             }
-
-            Mensaje = "";
           }
         }
         catch (Exception ex)
@@ -240,7 +239,7 @@ namespace UpdateService
     #endregion
 
     #region Clients_DownloadFileCompletedAsync
-    private async static void Clients_DownloadFileCompletedAsync(object sender, AsyncCompletedEventArgs e)
+    private async static Task Clients_DownloadFileCompletedAsync(object sender, AsyncCompletedEventArgs e)
     {
       await Task.Run(async () =>
       {
@@ -553,9 +552,9 @@ namespace UpdateService
         }
         catch (Exception ex)
         {
+          resultado = ex.Message;
           var NombreMetodo = await MetodoActual();
           await GuardarLog("", NombreMetodo, resultado);
-          resultado = ex.Message;
         }
 
         return resultado;
@@ -580,7 +579,7 @@ namespace UpdateService
             System.Data.SQLite.SQLiteCommand command = connection.CreateCommand();
             string strFecha = DateTime.Now.ToString("dd/MM/yyyy HH':'mm':'ss");
             string Query = "INSERT INTO TabLog(FechaLog, UsuarioLogin, Modulo, Mensaje) VALUES (@FechaLog, @UsuarioLogin, @Modulo, @Mensaje);";
-            command.Parameters.AddWithValue("@FechaLog", DateTime.Now.ToString());
+            command.Parameters.AddWithValue("@FechaLog", strFecha);
             command.Parameters.AddWithValue("@UsuarioLogin", UsuarioLogin);
             command.Parameters.AddWithValue("@Modulo", Modulo);
             command.Parameters.AddWithValue("@Mensaje", Mensaje);
@@ -601,13 +600,11 @@ namespace UpdateService
     #endregion
 
     #region MetodoActual
-    private async static Task<string> MetodoActual()
+    private async static Task<string> MetodoActual([CallerMemberName] string NombreMetodo = "")
     {
       string MetodoActual = await Task.Run(() =>
       {
-        StackTrace stackTrace = new StackTrace();
-        StackFrame callingFrame = stackTrace.GetFrame(1);
-        return callingFrame.GetMethod().Name;
+        return NombreMetodo;
       });
       return MetodoActual;
 

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using ControlAsistenciaWPF;
 using Xunit;
@@ -41,17 +40,16 @@ namespace Melletia.Tests
         }
 
         /// <summary>
-        /// Returns the first line printed. The program then waits on its standard input, which stays
-        /// open until listo holds, since its completion handler goes on in the background.
+        /// Returns the first line printed; the program then ends at once, as its standard input is
+        /// closed.
         /// </summary>
-        string Ejecutar(string opcion, Func<bool> listo = null)
+        string Ejecutar(string opcion)
         {
             var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = reloj, RedirectStandardInput = true, RedirectStandardOutput = true };
             psi.ArgumentList.Add(Path.Combine(programa, "ServiceMelletia.dll"));
             psi.ArgumentList.Add(opcion);
             using var p = Process.Start(psi);
             string linea = p.StandardOutput.ReadLine();
-            for (int i = 0; i < 100 && listo != null && !listo(); i++) Thread.Sleep(100);
             p.StandardInput.Close();
             Assert.True(p.WaitForExit(10000));
             return linea;
@@ -75,7 +73,7 @@ namespace Melletia.Tests
             servidor.Archivo("Nuevo.dll", "del servidor", Ayer);
             servidor.Archivo("Viejo.dll", "del servidor", Anteayer);
 
-            Assert.Equal("El proceso consluyó correctamente!", Ejecutar("0", () => Updates() == 1 && RelojInicioTests.Consultar("select Mensaje from TabLog").Contains("Proceso completado, 1 actualizados")));
+            Assert.Equal("El proceso consluyó correctamente!", Ejecutar("0"));
 
             Assert.Equal(new[] { "Nuevo.dll" }, Array.ConvertAll(Directory.GetFiles(Path.Combine(programa, "TempFiles")), Path.GetFileName));
             Assert.Equal("del servidor", File.ReadAllText(Path.Combine(programa, "TempFiles", "Nuevo.dll")));
@@ -110,6 +108,9 @@ namespace Melletia.Tests
             File.WriteAllText(Path.Combine(programa, "TempFiles", "Nuevo.dll"), "nuevo");
             if (conSuEjecutable)
                 File.WriteAllText(Path.Combine(programa, "TempFiles", "ServiceMelletia.exe"), "nuevo");
+            // The clock beside it, which it starts at its end: here a script that does nothing.
+            File.WriteAllText(Path.Combine(programa, "RelojMelletia.exe"), "#!/bin/sh\n");
+            File.SetUnixFileMode(Path.Combine(programa, "RelojMelletia.exe"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
             Assert.Equal("El proceso consluyó correctamente!", Ejecutar("1"));
 
