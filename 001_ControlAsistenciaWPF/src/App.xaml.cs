@@ -38,6 +38,7 @@ namespace ControlAsistenciaWPF
         /// </summary>
         protected override async void OnStartup(StartupEventArgs e)
         {
+            FrmReloj? FrmReloj = null;
             try
             {
                 base.OnStartup(e);
@@ -57,7 +58,7 @@ namespace ControlAsistenciaWPF
 
                 // Created before the branches, so it is built even on the paths that end by
                 // shutting down.
-                FrmReloj FrmReloj = new FrmReloj();
+                FrmReloj = new FrmReloj();
 
                 // Pending updates are applied only when the database exists; otherwise the app
                 // goes straight to the window check.
@@ -101,7 +102,7 @@ namespace ControlAsistenciaWPF
                         {
                             //llama al exe de update
                             System.Diagnostics.ProcessStartInfo proc = new System.Diagnostics.ProcessStartInfo();
-                            proc.FileName = "ServiceMelletia.exe";
+                            proc.FileName = RelojDirs + "ServiceMelletia.exe";
                             proc.Arguments = "0"; //verifica por si existe algun error
                             System.Diagnostics.Process.Start(proc);
                         }
@@ -128,18 +129,22 @@ namespace ControlAsistenciaWPF
                         }
 
                         // A pending clock executable is handed to the update service with argument
-                        // "1", and this instance exits. If the service is already running, neither
-                        // happens.
+                        // "1", and this instance exits. If the service is already running, the clock
+                        // is shown and the executable waits for a later start.
                         if (cantidad != 0)
                         {
                             if (proceso.Length == 0)
                             {
                                 //llama al exe de update
                                 System.Diagnostics.ProcessStartInfo proc = new System.Diagnostics.ProcessStartInfo();
-                                proc.FileName = "ServiceMelletia.exe";
+                                proc.FileName = RelojDirs + "ServiceMelletia.exe";
                                 proc.Arguments = "1"; //verifica por si existe algun error
                                 System.Diagnostics.Process.Start(proc);
                                 Application.Current.Shutdown();
+                            }
+                            else
+                            {
+                                FrmReloj.Show();
                             }
                         }
                         else
@@ -186,9 +191,11 @@ namespace ControlAsistenciaWPF
             }
             catch (Exception Ex)
             {
-                // The error is kept in ErrorUpdate as well as shown, so later code can read it.
+                // The error is kept in ErrorUpdate as well as shown, and the clock, which shows it
+                // as a warning when it loads, is opened.
                 MelletiaLib.ErrorUpdate = "Servicio de actualización devolvió, " + Ex.Message;
                 MessageBox.Show("Servicio de actualización devolvió, " + Ex.Message, MelletiaLib.AuxCia, MessageBoxButton.OK, MessageBoxImage.Error);
+                (FrmReloj ?? new FrmReloj()).Show();
             }
         }
     }

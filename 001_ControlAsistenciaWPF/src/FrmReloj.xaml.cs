@@ -379,7 +379,7 @@ namespace ControlAsistenciaWPF
                             }
                         }
                     }
-                    catch (NullReferenceException ex)
+                    catch (Exception ex)
                     {
                         string metodo = await MelletiaLib.MetodoActual();
                         await MelletiaLib.GuardarLog("", metodo, "Tomar foto devolvió Exception, " + ex.Message);
@@ -584,9 +584,9 @@ namespace ControlAsistenciaWPF
                         using (SQLiteConnection conn = new("Data Source=" + MelletiaLib.dbPath))
                         {
                             conn.Open();
-                            SQLiteCommand cmd = new SQLiteCommand("select CodCorp, CodEmpresa, CodSede,CodSedeCCostoCliente, CodEmpleado, FechaHoraMarcacion, IdMarcacion, IDMotivoHExtras, Dispositivo, DispositivoUsuario, Latitud, Longitud, NombreImagen, BinaryImagen, Extension, ContentType, Obv from TabMarcaciones where Procesado=0;", conn);
+                            using SQLiteCommand cmd = new SQLiteCommand("select CodCorp, CodEmpresa, CodSede,CodSedeCCostoCliente, CodEmpleado, FechaHoraMarcacion, IdMarcacion, IDMotivoHExtras, Dispositivo, DispositivoUsuario, Latitud, Longitud, NombreImagen, BinaryImagen, Extension, ContentType, Obv from TabMarcaciones where Procesado=0;", conn);
                             cmd.CommandType = CommandType.Text;
-                            SQLiteDataAdapter da = new(cmd);
+                            using SQLiteDataAdapter da = new(cmd);
                             DataTable dt = new DataTable();
                             da.Fill(dt);
 
@@ -641,7 +641,7 @@ namespace ControlAsistenciaWPF
                                             // added once per request and does not accumulate.
                                             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-                                            HttpResponseMessage result = client.PostAsync(coreUrl, content).Result;
+                                            HttpResponseMessage result = await client.PostAsync(coreUrl, content);
                                             if (result.IsSuccessStatusCode)
                                             {
                                                 var resultMarcacionesStatus = JsonConvert.DeserializeObject<List<MarcacionesStatus>>(await result.Content.ReadAsStringAsync());
@@ -753,6 +753,7 @@ namespace ControlAsistenciaWPF
                         met = await MelletiaLib.MetodoActual();
                         await MelletiaLib.GuardarLog("", met, APIKeyLista[0].Mensaje.Trim());
                         MessageBox.Show(APIKeyLista[0].Mensaje.Trim(), MelletiaLib.AuxCia, MessageBoxButton.OK, MessageBoxImage.Error);
+                        resultado = APIKeyLista[0].Mensaje.Trim();
                     }
                     else
                     {
@@ -797,6 +798,7 @@ namespace ControlAsistenciaWPF
             catch (Exception ex)
             {
                 ImgSync.Visibility = Visibility.Collapsed;
+                PBar.Visibility = Visibility.Hidden;
                 TxBWarning.Text = "• Sincronizar devolvió, " + ex.Message;
                 ImgWarning.Visibility = Visibility.Visible;
                 met = await MelletiaLib.MetodoActual();
@@ -806,14 +808,14 @@ namespace ControlAsistenciaWPF
         }
 
         /// <summary>
-        /// The kiosk shuts down right after starting the updater. A relative name is resolved
-        /// against the process's working directory.
+        /// The kiosk shuts down right after starting the updater, which is taken from the clock's
+        /// own folder.
         /// </summary>
         private void BtActualizar_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                Process.Start("UpdateMelletia.exe");
+                Process.Start(AppContext.BaseDirectory + "UpdateMelletia.exe");
                 Application.Current.Shutdown();
             }
             catch (Exception ex)

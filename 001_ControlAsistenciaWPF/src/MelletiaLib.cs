@@ -16,6 +16,7 @@ using System.Windows.Interop;
 using System.Windows;
 using System.Data;
 using System.Management;
+using System.Runtime.CompilerServices;
 
 namespace ControlAsistenciaWPF
 {
@@ -44,14 +45,18 @@ namespace ControlAsistenciaWPF
                 try
                 {
                     // Existence is captured once, before the file is created. Tables are created
-                    // only when the file did not exist on entry. An existing file is left as it
-                    // is, even one without tables.
+                    // only when the file did not exist on entry; if that fails, the file is removed
+                    // so that the next start creates it again.
                     var Crear = File.Exists(dbPath);
 
                     if (!Crear) { SQLiteConnection.CreateFile(dbPath); }
 
 
-                    if (!Crear) { await CrearTablas(); }
+                    if (!Crear)
+                    {
+                        string r_CrearTablas = await CrearTablas();
+                        if (r_CrearTablas.Length != 0) { File.Delete(dbPath); return "CrearBD return " + r_CrearTablas; }
+                    }
                     // Forces finalizers of any SQLite objects not yet disposed to run, so their
                     // handles on the database file are released before the caller goes on.
                     GC.Collect();
@@ -248,8 +253,6 @@ namespace ControlAsistenciaWPF
                 }
                 catch (Exception e)
                 {
-                    string metodo = await MetodoActual();
-                    await MelletiaLib.GuardarLog("", metodo, e.Message);
                     msj = e.Message;
                 }
                 return msj;
@@ -257,13 +260,14 @@ namespace ControlAsistenciaWPF
         }
 
         /// <summary>
-        /// The name is used only as the Modulo text of log entries.
+        /// The calling method's name, given by the compiler. It is used only as the Modulo text of
+        /// log entries.
         /// </summary>
-        public static async Task<string> MetodoActual()
+        public static async Task<string> MetodoActual([CallerMemberName] string NombreMetodo = "")
         {
             return await Task.Run(() =>
             {
-                return new StackTrace().GetFrame(1).GetMethod().Name;
+                return NombreMetodo;
             });
         }
 
@@ -678,35 +682,39 @@ namespace ControlAsistenciaWPF
             {
                 try
                 {
-                    // All eight tables are emptied together before anything is downloaded. If the
-                    // download below fails, they stay empty until a later successful run.
-                    // TabMarcaciones, TabLog, TabUpdate and TabCamara are not cleared, so local
-                    // marks survive a sync.
-                    var RestableceUsuarios = CLRestableceDatosTablas("TabUsuarios");
-                    var RestableceCorporaciones = CLRestableceDatosTablas("TabCorporaciones");
-                    var RestableceEmpresas = CLRestableceDatosTablas("TabEmpresas");
-                    var RestableceSedes = CLRestableceDatosTablas("TabSedes");
-                    var RestableceSedeCCostoCliente = CLRestableceDatosTablas("TabSedeCCostosCliente");
-                    var RestableceEmpleados = CLRestableceDatosTablas("TabEmpleados");
-                    var RestableceMotivoHExtras = CLRestableceDatosTablas("TabMotivoHExtras");
-                    var RestableceConfiguracion = CLRestableceDatosTablas("TabConfiguracion");
-
-                    // Each step returns "" on success, so the concatenation below stays "" only
-                    // when every step succeeded.
-                    await Task.WhenAll(RestableceUsuarios, RestableceCorporaciones, RestableceEmpresas, RestableceSedes, RestableceSedeCCostoCliente, RestableceEmpleados, RestableceMotivoHExtras, RestableceConfiguracion);
-
-                    resultado = resultado + RestableceUsuarios.Result;
-                    resultado = resultado + RestableceCorporaciones.Result;
-                    resultado = resultado + RestableceEmpresas.Result;
-                    resultado = resultado + RestableceSedes.Result;
-                    resultado = resultado + RestableceSedeCCostoCliente.Result;
-                    resultado = resultado + RestableceEmpleados.Result;
-                    resultado = resultado + RestableceMotivoHExtras.Result;
-                    resultado = resultado + RestableceConfiguracion.Result;
                     List<DatosCorporacion> LDatosCorporacion;
 
                     LDatosCorporacion = new List<DatosCorporacion>();
                     LDatosCorporacion = await GetDatosCorporacion(APIKey);
+
+                    if (!LDatosCorporacion.Exists(itemDC => itemDC.Mensaje.Trim().Length != 0))
+                    {
+                        // All eight tables are emptied together once the company data has been
+                        // downloaded, so a sync that can't reach the server keeps the last synced data.
+                        // TabMarcaciones, TabLog, TabUpdate and TabCamara are not cleared, so local
+                        // marks survive a sync.
+                        var RestableceUsuarios = CLRestableceDatosTablas("TabUsuarios");
+                        var RestableceCorporaciones = CLRestableceDatosTablas("TabCorporaciones");
+                        var RestableceEmpresas = CLRestableceDatosTablas("TabEmpresas");
+                        var RestableceSedes = CLRestableceDatosTablas("TabSedes");
+                        var RestableceSedeCCostoCliente = CLRestableceDatosTablas("TabSedeCCostosCliente");
+                        var RestableceEmpleados = CLRestableceDatosTablas("TabEmpleados");
+                        var RestableceMotivoHExtras = CLRestableceDatosTablas("TabMotivoHExtras");
+                        var RestableceConfiguracion = CLRestableceDatosTablas("TabConfiguracion");
+
+                        // Each step returns "" on success, so the concatenation below stays "" only
+                        // when every step succeeded.
+                        await Task.WhenAll(RestableceUsuarios, RestableceCorporaciones, RestableceEmpresas, RestableceSedes, RestableceSedeCCostoCliente, RestableceEmpleados, RestableceMotivoHExtras, RestableceConfiguracion);
+
+                        resultado = resultado + RestableceUsuarios.Result;
+                        resultado = resultado + RestableceCorporaciones.Result;
+                        resultado = resultado + RestableceEmpresas.Result;
+                        resultado = resultado + RestableceSedes.Result;
+                        resultado = resultado + RestableceSedeCCostoCliente.Result;
+                        resultado = resultado + RestableceEmpleados.Result;
+                        resultado = resultado + RestableceMotivoHExtras.Result;
+                        resultado = resultado + RestableceConfiguracion.Result;
+                    }
 
                     foreach (DatosCorporacion itemDC in LDatosCorporacion)
                     {
@@ -1026,10 +1034,9 @@ namespace ControlAsistenciaWPF
                                     // The service's boolean state is stored as 1 or 0 to match the
                                     // integer column.
                                     string res = await ClInsertarEmpleadosAsync(itemdetalle.CodCorp, itemdetalle.CodEmpresa, itemdetalle.CodSede, itemdetalle.CodSedeCCostoCliente, itemdetalle.CodEmpleado, itemdetalle.Nombres, itemdetalle.CodTarjeta, (itemdetalle.EstadoEmpleado ? 1 : 0), itemdetalle.UsarWebCam);
-                                    // Overwritten on each insert, so only the result of the last
-                                    // employee is returned and an earlier failure is visible only
-                                    // in TabLog.
-                                    resultado = res;
+                                    // Each insert's result is added, so a failure of any employee
+                                    // is returned.
+                                    resultado = resultado + res;
                                 }
                             }
 
@@ -1284,15 +1291,15 @@ namespace ControlAsistenciaWPF
                     cmd.Parameters.AddWithValue("@EstadoEmpleado", EstadoEmpleado);
                     cmd.Parameters.AddWithValue("@UsarWebCam", UsarWebCam ? 1 : 0);
 
-                    // Runs on a second connection while this one is open. It counts rows by
-                    // CodEmpleado alone, although the table key has five columns.
-                    short existe = await ClValidaExistencia(CodEmpleado);
+                    // Runs on a second connection while this one is open. It counts rows by the
+                    // table's five key columns, so each site and cost centre of an employee is a row.
+                    short existe = await ClValidaExistencia(CodCorp, CodEmpresa, CodSede, CodSedeCCostoCliente, CodEmpleado);
 
                     string qry = "";
 
                     // Because the table is emptied before a sync, this branch is taken only when
-                    // the download repeats an employee code. It updates every row with that code
-                    // and leaves UsarWebCam and the site and cost centre codes unchanged.
+                    // the download repeats an employee's assignment. It updates every row with that
+                    // code and leaves UsarWebCam and the site and cost centre codes unchanged.
                     if (existe != 0)
                     {
                         qry = "update TabEmpleados set NombreEmpleado=@NombreEmpleado,CodTarjeta=@CodTarjeta,EstadoEmpleado=@EstadoEmpleado where CodEmpleado=@CodEmpleado;";
@@ -1317,7 +1324,7 @@ namespace ControlAsistenciaWPF
             return resultado;
         }
 
-        static async Task<short> ClValidaExistencia(string CodEmpleado)
+        static async Task<short> ClValidaExistencia(string CodCorp, string CodEmpresa, string CodSede, string CodSedeCCostoCliente, string CodEmpleado)
         {
             return await Task.Run(async () =>
             {
@@ -1329,8 +1336,12 @@ namespace ControlAsistenciaWPF
                     {
                         sqlite_conn.Open();
 
-                        using (var cmd = new SQLiteCommand("select count(*) as existe from TabEmpleados where CodEmpleado=@CodEmpleado", sqlite_conn))
+                        using (var cmd = new SQLiteCommand("select count(*) as existe from TabEmpleados where CodCorp=@CodCorp and CodEmpresa=@CodEmpresa and CodSede=@CodSede and CodSedeCCostoCliente=@CodSedeCCostoCliente and CodEmpleado=@CodEmpleado", sqlite_conn))
                         {
+                            cmd.Parameters.AddWithValue("@CodCorp", CodCorp);
+                            cmd.Parameters.AddWithValue("@CodEmpresa", CodEmpresa);
+                            cmd.Parameters.AddWithValue("@CodSede", CodSede);
+                            cmd.Parameters.AddWithValue("@CodSedeCCostoCliente", CodSedeCCostoCliente);
                             cmd.Parameters.AddWithValue("@CodEmpleado", CodEmpleado);
                             using (SQLiteDataReader reader = cmd.ExecuteReader())
                             {

@@ -114,6 +114,7 @@ namespace ControlAsistenciaWPF
                 // in FrmLog.
                 string strMetodo = await MelletiaLib.MetodoActual();
                 await MelletiaLib.GuardarLog("", strMetodo, ex.Message);
+                Cursor = Cursors.Arrow;
                 MessageBox.Show(ex.Message, "Melletia Perú", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

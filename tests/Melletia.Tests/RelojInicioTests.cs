@@ -75,6 +75,12 @@ namespace Melletia.Tests
             var log = Assert.Single(await MelletiaLib.ClLogListar());
             Assert.Equal("", log.Mensaje);
             Assert.Equal(new[] { "Segundo dos", "Primero uno" }, log.LogDatos.ConvertAll(d => d.Modulo + " " + d.Mensaje));
+
+            // Without TabLog the entry can't be written, and that comes back as the error.
+            NuevaBD();
+            var sinTabla = MelletiaLib.GuardarLog("", "Tercero", "tres");
+            Assert.True(sinTabla.Wait(10000));
+            Assert.Contains("TabLog", sinTabla.Result);
         }
 
         [Fact]

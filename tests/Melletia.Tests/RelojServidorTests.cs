@@ -49,12 +49,16 @@ namespace Melletia.Tests
             Assert.Equal(new[] { "1 Ninguno", "2 Cierre de mes" }, (await MelletiaLib.ClMotivoHExtras()).Rows.Cast<System.Data.DataRow>().Select(r => r[0] + " " + r[1]));
             Assert.Equal(10, await MelletiaLib.GetTiempoEntreMarcas());
             Assert.Equal(new[] { "1001", "1002", "1003" }, RelojInicioTests.Consultar("select CodEmpleado from TabEmpleados order by CodEmpleado"));
+
+            // An employee's second cost centre is a row of its own.
+            Assert.Equal("", await MelletiaLib.ClInsertarEmpleadosAsync("001", "20100000001", "0001", "CC02", "1001", "Ana Quispe", "T1001", 1, false));
+            Assert.Equal(new[] { "CC01", "CC02" }, RelojInicioTests.Consultar("select CodSedeCCostoCliente from TabEmpleados where CodEmpleado='1001' order by 1"));
         }
 
         [Fact]
-        public async Task Sincronizar_SinServidor_DevuelveYRegistraElMensaje()
+        public async Task Sincronizar_SinServidor_DevuelveYRegistraElMensaje_YConservaLosDatos()
         {
-            await BDActivada();
+            await BDSincronizada();
             string url = MelletiaLib.URLNetCoreAPI;
             MelletiaLib.URLNetCoreAPI = "http://127.0.0.1:" + Apoyo.PuertoLibre();
             try
@@ -62,6 +66,8 @@ namespace Melletia.Tests
                 string mensaje = await MelletiaLib.SincronizarDatosMaestro(Clave);
                 Assert.NotEqual("", mensaje);
                 Assert.Contains(mensaje, RelojInicioTests.Consultar("select Mensaje from TabLog"));
+                Assert.Equal(Clave, Assert.Single(await MelletiaLib.GetAPIKey()).APIKey);
+                Assert.Equal(3, RelojInicioTests.Consultar("select CodEmpleado from TabEmpleados").Count);
             }
             finally
             {
