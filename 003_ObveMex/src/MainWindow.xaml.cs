@@ -164,10 +164,12 @@ namespace ObveMex
                     System.Windows.MessageBox.Show(e.Error.ToString(), MelletiaLib.AuxCia, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 }
             }
-            catch (IOException ex)
+            catch (Exception ex)
             {
                 System.Windows.MessageBox.Show(ex.Message, MelletiaLib.AuxCia, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
+            ((WebClient)sender).DownloadFileCompleted -= Clients_DownloadFileCompleted;
+            ((WebClient)sender).Dispose();
         }
 
         private void LblIrReloj_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -175,7 +177,7 @@ namespace ObveMex
 
             try
             {
-                System.Diagnostics.Process.Start("RelojMelletia.exe");
+                System.Diagnostics.Process.Start(LocalPathFiles + "RelojMelletia.exe");
                 System.Windows.Application.Current.Shutdown();
             }
             catch (Exception ex)
