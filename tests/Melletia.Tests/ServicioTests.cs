@@ -20,7 +20,7 @@ namespace Melletia.Tests
 
         public ServicioTests()
         {
-            string compilado = Apoyo.Compilado("002_UpdateService/src", "net10.0");
+            string compilado = Apoyo.Compilado("UpdateService", "net10.0");
             foreach (string archivo in Directory.GetFiles(compilado, "*", SearchOption.AllDirectories))
             {
                 string destino = Path.Combine(programa, Path.GetRelativePath(compilado, archivo));
