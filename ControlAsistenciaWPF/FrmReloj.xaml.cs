@@ -295,7 +295,7 @@ namespace ControlAsistenciaWPF
         private async void BtMarcar_ClickAsync(object sender, RoutedEventArgs e)
         {
             List<APIKeyDatos> LAPIKey = new();
-            string im;
+            string UltimaMarcacion;
             short TiempoEntreMarcas;
             byte[] binaryImagen;
 
@@ -326,10 +326,10 @@ namespace ControlAsistenciaWPF
                 // characters are the yyyy-MM-dd date part, so only today's punches count toward
                 // the gap.
                 string sFechaHoraActual = DateTime.Now.ToString("yyyy-MM-dd HH':'mm':'ss").Substring(0, 10);
-                im = await MelletiaLib.GetUltimaMarcacion(TBCodEmpleado.Text.Trim(), sFechaHoraActual);
-                if (im.Trim().Length != 0)
+                UltimaMarcacion = await MelletiaLib.GetUltimaMarcacion(TBCodEmpleado.Text.Trim(), sFechaHoraActual);
+                if (UltimaMarcacion.Trim().Length != 0)
                 {
-                    MinutosDesdeUltimaMarcaMenor = await MelletiaLib.TiempoEntreMarcas(im);
+                    MinutosDesdeUltimaMarcaMenor = await MelletiaLib.TiempoEntreMarcas(UltimaMarcacion);
                 }
 
                 string rutaFoto = "";
@@ -366,11 +366,11 @@ namespace ControlAsistenciaWPF
                                         if (capture.QueryFrame() != null)
                                         {
                                             var image = capture.QueryFrame();
-                                            String mypicture = System.IO.Path.GetTempPath();
+                                            String rutaTemporal = System.IO.Path.GetTempPath();
                                             // The file name is a random number from 10 to 99999
                                             // plus .jpg, written to the user's temp folder.
                                             var ranNo = new Random().Next(10, 100000);
-                                            rutaFoto = mypicture + ranNo.ToString() + ".jpg";
+                                            rutaFoto = rutaTemporal + ranNo.ToString() + ".jpg";
                                             image.Save(rutaFoto);
                                             PBFoto.Source = new BitmapImage(new Uri(rutaFoto, UriKind.Absolute));
                                         }
@@ -392,9 +392,9 @@ namespace ControlAsistenciaWPF
                     // ImgNoImagen.Source.
                     if (rutaFoto.Trim().Length == 0)
                     {
-                        String mypicture = System.IO.Path.GetTempPath();
+                        String rutaTemporal = System.IO.Path.GetTempPath();
                         var ranNo = new Random().Next(10, 100000);
-                        rutaFoto = mypicture + ranNo.ToString() + ".jpg";
+                        rutaFoto = rutaTemporal + ranNo.ToString() + ".jpg";
                         var bmp = ImgNoImagen.Source as BitmapImage;
 
                         // The using declaration closes the stream at the end of this if block,
@@ -908,9 +908,8 @@ namespace ControlAsistenciaWPF
                                 conn.Open();
 
                                 DbCommand com = conn.CreateCommand();
-                                string txbInsert = "";
-                                txbInsert = "update TabEmpleados set UsarWebCam=0;";
-                                com.CommandText = txbInsert;
+                                string qry = "update TabEmpleados set UsarWebCam=0;";
+                                com.CommandText = qry;
                                 com.ExecuteNonQuery();
                             }
                         }

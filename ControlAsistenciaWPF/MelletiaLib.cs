@@ -47,12 +47,12 @@ namespace ControlAsistenciaWPF
                     // Existence is captured once, before the file is created. Tables are created
                     // only when the file did not exist on entry; if that fails, the file is removed
                     // so that the next start creates it again.
-                    var Crear = File.Exists(dbPath);
+                    var Existe = File.Exists(dbPath);
 
-                    if (!Crear) { SQLiteConnection.CreateFile(dbPath); }
+                    if (!Existe) { SQLiteConnection.CreateFile(dbPath); }
 
 
-                    if (!Crear)
+                    if (!Existe)
                     {
                         string r_CrearTablas = await CrearTablas();
                         if (r_CrearTablas.Length != 0) { File.Delete(dbPath); return "CrearBD return " + r_CrearTablas; }
@@ -2036,7 +2036,7 @@ namespace ControlAsistenciaWPF
         /// </summary>
         public static async Task<List<OnlyMessage>> PostDispositivos(string NombreDispositivo, string Usuario, string FechaReporte, string Version)
         {
-            List<OnlyMessage> ListaSMM = new List<OnlyMessage>();
+            List<OnlyMessage> Lista = new List<OnlyMessage>();
 
             try
             {
@@ -2048,7 +2048,7 @@ namespace ControlAsistenciaWPF
                 // companies only the first key is used.
                 if (APIK[0].Mensaje.Trim().Length != 0)
                 {
-                    ListaSMM.Add(new OnlyMessage() { Mensaje = APIK[0].Mensaje.Trim() });
+                    Lista.Add(new OnlyMessage() { Mensaje = APIK[0].Mensaje.Trim() });
                 }
                 else
                 {
@@ -2089,16 +2089,16 @@ namespace ControlAsistenciaWPF
 
                                     if (lms.Count != 0)
                                     {
-                                        ListaSMM.Add(new OnlyMessage() { Mensaje = lms[0].Mensaje });
+                                        Lista.Add(new OnlyMessage() { Mensaje = lms[0].Mensaje });
                                     }
                                     else
                                     {
-                                        ListaSMM.Add(new OnlyMessage() { Mensaje = "Al guardar marcación en el servidor REST Net Core, devolvió una respuesta vacía, verificar." });
+                                        Lista.Add(new OnlyMessage() { Mensaje = "Al guardar marcación en el servidor REST Net Core, devolvió una respuesta vacía, verificar." });
                                     }
                                 }
                                 else
                                 {
-                                    ListaSMM.Add(new OnlyMessage() { Mensaje = "Comunicación con servidor " + urlparameters + " REST Net Core devolvió, " + response.StatusCode.ToString() + "; " + response.Content.Headers?.ToString() });
+                                    Lista.Add(new OnlyMessage() { Mensaje = "Comunicación con servidor " + urlparameters + " REST Net Core devolvió, " + response.StatusCode.ToString() + "; " + response.Content.Headers?.ToString() });
                                 }
 
 
@@ -2107,17 +2107,17 @@ namespace ControlAsistenciaWPF
                     }
                     else
                     {
-                        ListaSMM.Add(new OnlyMessage() { Mensaje = "API Key esta vacia, para poder continuar ingrese una API Key válida." });
+                        Lista.Add(new OnlyMessage() { Mensaje = "API Key esta vacia, para poder continuar ingrese una API Key válida." });
                     }
                 }
 
             }
             catch (Exception e)
             {
-                ListaSMM.Add(new OnlyMessage() { Mensaje = e.Message });
+                Lista.Add(new OnlyMessage() { Mensaje = e.Message });
             }
 
-            return ListaSMM;
+            return Lista;
         }
 
         public static async Task<string> ActualizaEstadoUpdates(int Updates)

@@ -38,11 +38,11 @@ namespace ObveMex
                             htmlData = Regex.Replace(htmlData, @"\</a>", "");
                             htmlData = Regex.Replace(htmlData, @"<img.+?src=[\""']", "");
                             htmlData = htmlData.Replace("\" alt=\"[   ]\">", "");
-                            int j = Regex.Matches(htmlData, "<tr>").Count - 1;
+                            int numFilas = Regex.Matches(htmlData, "<tr>").Count - 1;
                             var rowAux = "";
                             var CountCol = 0;
                             var colAux = "";
-                            for (int i = 1; i <= j; i++)
+                            for (int i = 1; i <= numFilas; i++)
                             {
                                 //procesamos cada fila
                                 indexInitial = htmlData.IndexOf("<tr>");
@@ -93,20 +93,17 @@ namespace ObveMex
                             {
                                 foreach (Match match in matchesFile)
                                 {
-                                    var FileAttAcnt = new List<FilesAttributes>();
+                                    var Atributos = await GetLastModifiedURLFile(url, match.Groups["name"].ToString().Trim());
 
-                                    var FileAttR = await GetLastModifiedURLFile(url, match.Groups["name"].ToString().Trim());
-                                    FileAttAcnt = FileAttR;
-
-                                    if (FileAttAcnt.Count != 0)
+                                    if (Atributos.Count != 0)
                                     {
-                                        if (FileAttAcnt[0].Message.Trim().Length != 0)
+                                        if (Atributos[0].Message.Trim().Length != 0)
                                         {
-                                            Lista2.Add(new urlFiles { Message = FileAttAcnt[0].Message.Trim() });
+                                            Lista2.Add(new urlFiles { Message = Atributos[0].Message.Trim() });
                                         }
                                         else
                                         {
-                                            ListaDetalles.Add(new urlFilesData { Type = "", NameFile = match.Groups["name"].ToString(), LastModified = FileAttAcnt[0].LastModified, Size = FileAttAcnt[0].Size.ToString() });
+                                            ListaDetalles.Add(new urlFilesData { Type = "", NameFile = match.Groups["name"].ToString(), LastModified = Atributos[0].LastModified, Size = Atributos[0].Size.ToString() });
                                         }
                                     }
                                 }

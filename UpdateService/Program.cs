@@ -65,7 +65,7 @@ namespace UpdateService
 
     #region Methods
 
-    #region UpdateFEngine
+    #region UpdateFiles
     private static async Task<string> UpdateFiles(int Option) //Main, 0:Obtener y 1: Copiar
     {
       string Resultado = await Task.Run(async () =>
@@ -110,13 +110,13 @@ namespace UpdateService
 
                 if (FileFind != null)
                 {
-                  DateTime dtOrigen = FileFind.LastModified;
-                  DateTime dtOrigenDestino = itemDetalle.LastModified;
+                  DateTime dtLocal = FileFind.LastModified;
+                  DateTime dtServidor = itemDetalle.LastModified;
 
-                  DateTime dtmGeneral2 = dtOrigenDestino.AddTicks(-(dtOrigenDestino.Ticks % TimeSpan.TicksPerSecond));
-                  DateTime dtmGeneral1 = dtOrigen.AddTicks(-(dtOrigen.Ticks % TimeSpan.TicksPerSecond));
+                  DateTime dtServidorSegundos = dtServidor.AddTicks(-(dtServidor.Ticks % TimeSpan.TicksPerSecond));
+                  DateTime dtLocalSegundos = dtLocal.AddTicks(-(dtLocal.Ticks % TimeSpan.TicksPerSecond));
 
-                  if (dtmGeneral2 > dtmGeneral1) //Si es mayor se descarga, no agregar otra condición
+                  if (dtServidorSegundos > dtLocalSegundos) //Si es mayor se descarga, no agregar otra condición
                   {
                     ListaNewFiles.Add(new Models.NewFiles { NameFile = itemDetalle.NameFile });
                   }
