@@ -50,8 +50,7 @@ namespace ControlAsistenciaWPF
                     return;
                 }
 
-                List<VersionApp> ListaVA = new();
-                ListaVA = await MelletiaLib.GetVersion("RelojMelletia.exe");
+                List<VersionApp> ListaVA = await MelletiaLib.GetVersion("RelojMelletia.exe");
 
                 if (await MelletiaLib.CheckInternet())
                     ImgInternet.Visibility = Visibility.Visible;
@@ -100,14 +99,12 @@ namespace ControlAsistenciaWPF
                         // culture, so its text can differ or be empty between machines.
                         string Accedio = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss tt");
 
-                        List<OnlyMessage> lomPostDispositivos = new();
-                        lomPostDispositivos = await MelletiaLib.PostDispositivos(HostName, DisUsuario, Accedio, Version);
+                        List<OnlyMessage> lomPostDispositivos = await MelletiaLib.PostDispositivos(HostName, DisUsuario, Accedio, Version);
 
                         // Clearing first keeps the list free of duplicates if this block runs
                         // again.
                         CBMotivoHExtras.Items.Clear();
-                        DataTable dtCBMotivoHExtras = new();
-                        dtCBMotivoHExtras = await MelletiaLib.ClMotivoHExtras();
+                        DataTable dtCBMotivoHExtras = await MelletiaLib.ClMotivoHExtras();
                         if (dtCBMotivoHExtras.Rows.Count != 0)
                         {
                             foreach (DataRow row in dtCBMotivoHExtras.Rows)
@@ -153,8 +150,7 @@ namespace ControlAsistenciaWPF
                         Console.WriteLine(Item.Message);
                     else
                     {
-                        List<NomEmpresaDatos> lNomEmpresa = new();
-                        lNomEmpresa = await MelletiaLib.GetNomEmpresa();
+                        List<NomEmpresaDatos> lNomEmpresa = await MelletiaLib.GetNomEmpresa();
                         TBHelp.Text = Item.CompanyName + "\n" + Item.ProductName + "\nVersión " + Item.FileVersion + "\n" + "Fecha creación " + Item.LastWriteTime + "\n" + "Licenciado a " + lNomEmpresa[0].NomEmpresa;
                     }
                 }
@@ -183,8 +179,7 @@ namespace ControlAsistenciaWPF
         {
             try
             {
-                List<CheckUpdates> lCUP = new();
-                lCUP = MelletiaLib.GetCheckUpdates2();
+                List<CheckUpdates> lCUP = MelletiaLib.GetCheckUpdates2();
                 if (lCUP[0].Mensaje.Trim().Length != 0)
                 {
                     ImgWarning.Visibility = Visibility.Visible;
@@ -217,8 +212,7 @@ namespace ControlAsistenciaWPF
             {
                 if (TBCodEmpleado.Text.Trim().Length != 0)
                 {
-                    List<EmpleadoMarcaDatos> LEmpleado = new();
-                    LEmpleado = await MelletiaLib.ClEmpleadosConsultaParaMarcar(TBCodEmpleado.Text.Trim());
+                    List<EmpleadoMarcaDatos> LEmpleado = await MelletiaLib.ClEmpleadosConsultaParaMarcar(TBCodEmpleado.Text.Trim());
                     // An empty result means the partial or full code matches no employee, so
                     // punching stays disabled until it does.
                     if (LEmpleado.Count != 0)
@@ -240,8 +234,7 @@ namespace ControlAsistenciaWPF
                             }
                             else
                             {
-                                BitmapImage bi3 = new BitmapImage(new Uri(@"/imagen/foto.png", UriKind.Relative));
-                                PBFoto.Source = bi3;
+                                PBFoto.Source = new BitmapImage(new Uri(@"/imagen/foto.png", UriKind.Relative));
                                 LblNombreEmpleado.Content = LEmpleado[0].NombreEmpleado.Trim();
                                 BtMarcar.IsEnabled = true;
                             }
@@ -342,8 +335,7 @@ namespace ControlAsistenciaWPF
 
                     try
                     {
-                        List<MUsarWebCam> _MUsarWebCam = new();
-                        _MUsarWebCam = await MelletiaLib.GetUsarWebCam(TBCodEmpleado.Text);
+                        List<MUsarWebCam> _MUsarWebCam = await MelletiaLib.GetUsarWebCam(TBCodEmpleado.Text);
                         // A failed webcam-setting lookup is only logged. The punch continues and
                         // falls back to the placeholder image.
                         if (_MUsarWebCam[0].Mensaje.Trim().Length != 0)
@@ -436,8 +428,7 @@ namespace ControlAsistenciaWPF
                     {
                         // Only non-empty messages are shown. A fully successful sync returns
                         // entries whose text is empty or nothing at all.
-                        List<SyncMarcacionesMensajeM> listaSyncMarcacionesMensajeM = new();
-                        listaSyncMarcacionesMensajeM = await ClSyncMarcaciones();
+                        List<SyncMarcacionesMensajeM> listaSyncMarcacionesMensajeM = await ClSyncMarcaciones();
                         foreach (var item in listaSyncMarcacionesMensajeM)
                         {
                             if (item.Mensaje.Trim().Length != 0)
@@ -491,14 +482,13 @@ namespace ControlAsistenciaWPF
 
                 try
                 {
-                    DataTable datosCESCC = new DataTable();
                     string CodCorp = "";
                     string CodEmpresa = "";
                     string CodSede = "";
                     string CodSedeCCostoCliente = "";
                     string FechaHoraMarcacion = "";
 
-                    datosCESCC = await MelletiaLib.ClDatosCESCC(CodEmpleado);
+                    DataTable datosCESCC = await MelletiaLib.ClDatosCESCC(CodEmpleado);
                     if (datosCESCC.Rows.Count != 0)
                     {
                         // If several rows come back, the last one's codes are used.
@@ -523,8 +513,7 @@ namespace ControlAsistenciaWPF
                         string Extension = Path.GetExtension(RutaImagen);
                         string ContentType = await GetMime(RutaImagen);
 
-                        string r_ClInsertarMarcaciones = await MelletiaLib.ClInsertarMarcaciones(CodCorp, CodEmpresa, CodSede, CodSedeCCostoCliente, CodEmpleado, FechaHoraMarcacion, IDMotivoHExtras, Dispositivo, DispositivoUsuario, Latitud, Longitud, NombreImagen, BinaryImagen, Extension, ContentType, Obv);
-                        resultado = r_ClInsertarMarcaciones;
+                        resultado = await MelletiaLib.ClInsertarMarcaciones(CodCorp, CodEmpresa, CodSede, CodSedeCCostoCliente, CodEmpleado, FechaHoraMarcacion, IDMotivoHExtras, Dispositivo, DispositivoUsuario, Latitud, Longitud, NombreImagen, BinaryImagen, Extension, ContentType, Obv);
                     }
                     else
                         resultado = "No se encontró datos de empresa, no se puede continuar.";
@@ -757,8 +746,7 @@ namespace ControlAsistenciaWPF
                     }
                     else
                     {
-                        List<SyncMarcacionesMensajeM> listaSyncMarcacionesMensajeM = new();
-                        listaSyncMarcacionesMensajeM = await ClSyncMarcaciones();
+                        List<SyncMarcacionesMensajeM> listaSyncMarcacionesMensajeM = await ClSyncMarcaciones();
                         foreach (var item in listaSyncMarcacionesMensajeM)
                         {
                             if (item.Mensaje.Trim().Length != 0)
@@ -884,8 +872,7 @@ namespace ControlAsistenciaWPF
         {
             try
             {
-                List<MBoolResult> bResult = new();
-                bResult = await MelletiaLib.CheckColumna("TabEmpleados", "UsarWebCam");
+                List<MBoolResult> bResult = await MelletiaLib.CheckColumna("TabEmpleados", "UsarWebCam");
                 if (bResult[0].Mensaje.Trim().Length != 0)
                 {
                     MessageBox.Show(bResult[0].Mensaje, "Melletia Perú", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -682,10 +682,7 @@ namespace ControlAsistenciaWPF
             {
                 try
                 {
-                    List<DatosCorporacion> LDatosCorporacion;
-
-                    LDatosCorporacion = new List<DatosCorporacion>();
-                    LDatosCorporacion = await GetDatosCorporacion(APIKey);
+                    List<DatosCorporacion> LDatosCorporacion = await GetDatosCorporacion(APIKey);
 
                     if (!LDatosCorporacion.Exists(itemDC => itemDC.Mensaje.Trim().Length != 0))
                     {
@@ -1009,9 +1006,7 @@ namespace ControlAsistenciaWPF
 
                 try
                 {
-                    List<Empleados> ei = new List<Empleados>();
-
-                    ei = await GetEmpleadosv2(APIKey);
+                    List<Empleados> ei = await GetEmpleadosv2(APIKey);
 
                     if (ei.Count != 0)
                     {
@@ -1025,11 +1020,7 @@ namespace ControlAsistenciaWPF
                             }
                             else
                             {
-                                List<EmpleadosDetalles> emd = new List<EmpleadosDetalles>();
-
-                                emd = item.EmpleadosDetalles;
-
-                                foreach (var itemdetalle in emd)
+                                foreach (var itemdetalle in item.EmpleadosDetalles)
                                 {
                                     // The service's boolean state is stored as 1 or 0 to match the
                                     // integer column.
@@ -1060,11 +1051,9 @@ namespace ControlAsistenciaWPF
             {
                 string resultado = "";
 
-                List<MotivoHExtras> lmhe = new List<MotivoHExtras>();
-
                 try
                 {
-                    lmhe = await GetMotivoHExtrasLista(APIKey);
+                    List<MotivoHExtras> lmhe = await GetMotivoHExtrasLista(APIKey);
 
                     if (lmhe.Count != 0)
                     {
@@ -1163,13 +1152,12 @@ namespace ControlAsistenciaWPF
         {
             return await Task.Run(async () =>
             {
-                List<Configuracion> config = new List<Configuracion>();
                 string resultado = "";
 
                 try
                 {
 
-                    config = await GetConfiguracion(APIKey);
+                    List<Configuracion> config = await GetConfiguracion(APIKey);
 
                     if (config.Count != 0)
                     {

@@ -38,8 +38,7 @@ namespace ControlAsistenciaWPF
                     }
                     else
                     {
-                        List<LogDatos> LogDatos = new List<LogDatos>();
-                        LogDatos = Log[0].LogDatos;
+                        List<LogDatos> LogDatos = Log[0].LogDatos;
                         LvLog.ItemsSource = LogDatos;
                     }
                 }
@@ -70,8 +69,7 @@ namespace ControlAsistenciaWPF
                 {
 
                     String path = System.IO.Path.GetTempPath();
-                    List<LogDatos> LogDatos = new List<LogDatos>();
-                    LogDatos = Log[0].LogDatos;
+                    List<LogDatos> LogDatos = Log[0].LogDatos;
 
                     Random generador = new Random();
                     // A six-digit zero-padded suffix, e.g. 42 gives MelletiaLog000042.txt. If a

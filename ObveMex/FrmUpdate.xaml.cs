@@ -54,8 +54,7 @@ namespace ObveMex
                 List<LocalFiles> LocalFiles = await ObveMex.MelletiaLib.GetLocalFiles(LocalPathFiles);
 
                 string url = ConfigurationManager.AppSettings.Get("URLUpdate");
-                List<urlFiles> urlDetail = new List<urlFiles>();
-                urlDetail = await MelletiaLib.GeturlFiles(url);
+                List<urlFiles> urlDetail = await MelletiaLib.GeturlFiles(url);
                 foreach (urlFiles urlitem in urlDetail)
                 {
                     if (urlitem.Message.Trim().Length != 0)
@@ -89,7 +88,6 @@ namespace ObveMex
                         }
                     }
                 }
-                string DestRutaPath = TemFiles;
                 if (ListaNewFiles.Count != 0)
                 {
                     Pbar.IsIndeterminate = false;
@@ -100,7 +98,7 @@ namespace ObveMex
                     {
                         var uri = new Uri(url + item.NameFile);
                         WebClient Client = new WebClient();
-                        Client.DownloadFileAsync(uri, DestRutaPath + item.NameFile);
+                        Client.DownloadFileAsync(uri, TemFiles + item.NameFile);
                         Client.QueryString.Add("fileName", item.NameFile);
                         Client.DownloadFileCompleted += Clients_DownloadFileCompleted;
                     }
@@ -133,7 +131,7 @@ namespace ObveMex
                     progreso++;
                     var ProgresoCalc = (progreso * 100) / TotalFilesToUpdate;
                     LblPorcentaje.Content = ProgresoCalc.ToString() + "%";
-                    LblFileName.Content = ((WebClient)sender).QueryString["fileName"].ToString();
+                    LblFileName.Content = ((WebClient)sender).QueryString["fileName"];
                     Pbar.Value = ProgresoCalc;
                     if (ProgresoCalc >= 100)
                     {

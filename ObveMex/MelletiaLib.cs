@@ -15,9 +15,9 @@ namespace ObveMex
 
         public static async Task<List<urlFiles>> GeturlFiles(string url)
         {
-            List<urlFiles> Lista = await Task.Run(async () =>
+            return await Task.Run(async () =>
             {
-                var Lista2 = new List<urlFiles>();
+                var Lista = new List<urlFiles>();
                 try
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -99,7 +99,7 @@ namespace ObveMex
                                     {
                                         if (Atributos[0].Message.Trim().Length != 0)
                                         {
-                                            Lista2.Add(new urlFiles { Message = Atributos[0].Message.Trim() });
+                                            Lista.Add(new urlFiles { Message = Atributos[0].Message.Trim() });
                                         }
                                         else
                                         {
@@ -112,23 +112,22 @@ namespace ObveMex
 
                         if (ListaDetalles.Count != 0)
                         {
-                            Lista2.Add(new urlFiles { Message = "", Details = ListaDetalles });
+                            Lista.Add(new urlFiles { Message = "", Details = ListaDetalles });
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    Lista2.Add(new urlFiles { Message = "GeturlFiles Exception: " + ex.Message });
+                    Lista.Add(new urlFiles { Message = "GeturlFiles Exception: " + ex.Message });
                 }
-                return Lista2;
+                return Lista;
             });
-            return Lista;
         }
 
         public static async Task<List<FilesAttributes>> GetLastModifiedURLFile(string url, string file)
         {
             var Lista = new List<FilesAttributes>();
-            List<FilesAttributes> Lista2 = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 try
                 {
@@ -147,13 +146,12 @@ namespace ObveMex
                 }
                 return Lista;
             });
-            return Lista2;
         }
 
         public static async Task<List<LocalFiles>> GetLocalFiles(string rutaArchivos)
         {
             var Lista = new List<LocalFiles>();
-            List<LocalFiles> Lista2 = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 try
                 {
@@ -172,7 +170,6 @@ namespace ObveMex
                 }
                 return Lista;
             });
-            return Lista2;
         }
     }
 }

@@ -68,7 +68,7 @@ namespace UpdateService
     #region UpdateFiles
     private static async Task<string> UpdateFiles(int Option) //Main, 0:Obtener y 1: Copiar
     {
-      string Resultado = await Task.Run(async () =>
+      return await Task.Run(async () =>
       {
         string Mensaje = "";
 
@@ -80,9 +80,7 @@ namespace UpdateService
             List<Models.NewFiles> ListaNewFiles = new List<Models.NewFiles>();
             List<Models.LocalFiles> LocalFiles = await GetLocalFiles(LocalPathFiles);
             string url = ConfigurationManager.AppSettings.Get("URLUpdate");
-            List<Models.urlFiles> ListaUrlFiles = new List<Models.urlFiles>();
-            List<Models.urlFiles> Lista = await GeturlFiles(url);
-            ListaUrlFiles = Lista;
+            List<Models.urlFiles> ListaUrlFiles = await GeturlFiles(url);
 
             foreach (var item in ListaUrlFiles)
             {
@@ -131,13 +129,12 @@ namespace UpdateService
 
             if (ListaNewFiles.Count != 0)
             {
-              string Destination = TemFiles;
               TotalFilesToUpdate = ListaNewFiles.Count;
 
               //Comienza la descarga
               foreach (var item in ListaNewFiles)
               {
-                string DestinoArchivo = RutaEnCarpeta(Destination, item.NameFile);
+                string DestinoArchivo = RutaEnCarpeta(TemFiles, item.NameFile);
                 if (DestinoArchivo == null)
                 {
                   continue;
@@ -172,7 +169,7 @@ namespace UpdateService
           {
             //Actualiza archivos descargados
             string[] Files = Directory.GetFiles(TemFiles);
-            int VerificaActualizacion = 0; //MON0014
+            int VerificaActualizacion = 0;
             foreach (string file in Files)
             {
               if (file.IndexOf("ServiceMelletia.exe") == -1)
@@ -233,8 +230,6 @@ namespace UpdateService
 
         return Mensaje;
       });
-
-      return Resultado;
     }
     #endregion
 
@@ -290,7 +285,7 @@ namespace UpdateService
     #region GeturlFiles
     private async static Task<List<Models.urlFiles>> GeturlFiles(string url)
     {
-      List<Models.urlFiles> Resultado = await Task.Run(async () =>
+      return await Task.Run(async () =>
       {
         var Lista = new List<Models.urlFiles>();
         try
@@ -358,7 +353,7 @@ namespace UpdateService
                     Type = "File",
                     NameFile = sRowColumnsSplit[1],
                     LastModified = DateTime.Parse(sRowColumnsSplit[2]),
-                    Size = sRowColumnsSplit[3].ToString()
+                    Size = sRowColumnsSplit[3]
                   });
                 }
                 Fila = "";
@@ -389,9 +384,7 @@ namespace UpdateService
               {
                 foreach (Match m in Archivos)
                 {
-                  List<Models.FilesAttributes> ListaAtributos = new List<Models.FilesAttributes>();
-                  List<Models.FilesAttributes> Atributos = await GetLastModifiedURLFile(url, m.Groups["name"].ToString().Trim());
-                  ListaAtributos = Atributos;
+                  List<Models.FilesAttributes> ListaAtributos = await GetLastModifiedURLFile(url, m.Groups["name"].ToString().Trim());
 
                   if (ListaAtributos.Count != 0)
                   {
@@ -440,8 +433,6 @@ namespace UpdateService
 
         return Lista;
       });
-
-      return Resultado;
     }
     #endregion
 
@@ -449,7 +440,7 @@ namespace UpdateService
     private async static Task<List<Models.FilesAttributes>> GetLastModifiedURLFile(string url, string file)
     {
       List<Models.FilesAttributes> Lista = new List<Models.FilesAttributes>();
-      List<Models.FilesAttributes> Lista2 = await Task.Run(() =>
+      return await Task.Run(() =>
       {
         try
         {
@@ -479,8 +470,6 @@ namespace UpdateService
 
         return Lista;
       });
-
-      return Lista2;
     }
     #endregion
 
@@ -488,7 +477,7 @@ namespace UpdateService
     private async static Task<List<Models.LocalFiles>> GetLocalFiles(string rutaArchivos)
     {
       List<Models.LocalFiles> Lista = new List<Models.LocalFiles>();
-      List<Models.LocalFiles> Lista2 = await Task.Run(() =>
+      return await Task.Run(() =>
       {
         try
         {
@@ -524,8 +513,6 @@ namespace UpdateService
 
         return Lista;
       });
-
-      return Lista2;
     }
     #endregion
 
@@ -534,7 +521,7 @@ namespace UpdateService
     {
       string resultado = "";
 
-      string Mensaje = await Task.Run(async () =>
+      return await Task.Run(async () =>
       {
         try
         {
@@ -559,14 +546,13 @@ namespace UpdateService
 
         return resultado;
       });
-      return resultado;
     }
     #endregion
 
     #region GuardarLog
     private async static Task<string> GuardarLog(string UsuarioLogin, string Modulo, string Mensaje)
     {
-      string Resultado = await Task.Run(() =>
+      return await Task.Run(() =>
       {
         string strRetorno = "";
 
@@ -594,20 +580,16 @@ namespace UpdateService
 
         return strRetorno;
       });
-
-      return Resultado;
     }
     #endregion
 
     #region MetodoActual
     private async static Task<string> MetodoActual([CallerMemberName] string NombreMetodo = "")
     {
-      string MetodoActual = await Task.Run(() =>
+      return await Task.Run(() =>
       {
         return NombreMetodo;
       });
-      return MetodoActual;
-
     }
     #endregion
 
