@@ -1006,11 +1006,11 @@ namespace ControlAsistenciaWPF
 
                 try
                 {
-                    List<Empleados> ei = await GetEmpleadosv2(APIKey);
+                    List<Empleados> ListaEmpleados = await GetEmpleadosv2(APIKey);
 
-                    if (ei.Count != 0)
+                    if (ListaEmpleados.Count != 0)
                     {
-                        foreach (var item in ei)
+                        foreach (var item in ListaEmpleados)
                         {
                             if (item.Mensaje.Trim().Length != 0)
                             {
